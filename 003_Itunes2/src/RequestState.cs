@@ -1,0 +1,37 @@
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+
+
+namespace Itunes2
+{
+	public class RequestState
+	{
+		public RequestState()
+		{
+			abortRequest = false;
+		}
+		public bool abortRequest;
+		public FileStream filestream;
+		public WiFiTunes.Itunes45Track track;
+		public System.Net.WebRequest req;
+		// Received data
+		public byte[] RequestData;
+		public int RequestIndex;
+		public long ContentLength;
+		public event ReadyToPlay ReadyToPlay;
+		public event FinishedDownloading FinishedDownloading;
+		public bool started = false;
+		public bool error = false;
+		public void StartPlaying() {
+			if(ReadyToPlay!=null) {
+				ReadyToPlay(this);
+			}
+		}
+		public void Finished() {
+			if(FinishedDownloading!=null) {
+				FinishedDownloading(this);
+			}
+		}
+	}
+}
