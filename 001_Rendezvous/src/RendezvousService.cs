@@ -9,6 +9,7 @@ namespace Rendezvous
     /// <summary>
     /// Mirrors a native browser entry whose name and address are pointers to UTF-16 strings.
     /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
     public class CBrowserEntry
     {
         public int x;
