@@ -17,6 +17,32 @@ namespace Itunes2
 		public ImageButton fastforwardButton;
 		Rectangle scrRect = new Rectangle(0, 0, 320, 40);
 		Rectangle destRect = new Rectangle(Point.Empty, new Size(ControllerApp.width, ControllerApp.height));
+		public ControlPanel(Controller controller)
+		{
+			this.controller = controller;
+			controller.OnPlay += new Controller.PlayEventHandler(controller_OnPlay);
+			controller.OnPause += new Controller.PauseEventHandler(controller_OnPause);
+			loadImages();
+			rewindButton = new ImageButton();
+			setImages(rewindButton, "rewind");
+			rewindButton.Click += new EventHandler(rewindButton_Click);
+			playButton = new ImageButton();
+			setImages(playButton, "play");
+			playButton.Click += new EventHandler(playButton_Click);
+			fastforwardButton = new ImageButton();
+			setImages(fastforwardButton, "fastforward");
+			fastforwardButton.Click += new EventHandler(fastforwardButton_Click);
+			// The three buttons side by side in the middle of the panel.
+			int x = (ControllerApp.width - 3 * playButton.Width) / 2;
+			int y = (ControllerApp.height - playButton.Height) / 2;
+			rewindButton.Location = new Point(x, y);
+			playButton.Location = new Point(x + playButton.Width, y);
+			fastforwardButton.Location = new Point(x + 2 * playButton.Width, y);
+			Controls.Add(rewindButton);
+			Controls.Add(playButton);
+			Controls.Add(fastforwardButton);
+			Size = new Size(ControllerApp.width, ControllerApp.height);
+		}
 		/// <summary>
 		/// Expects s, s + "_pressed" and s + "_disabled" all loaded; an absent key gives a null
 		/// picture.

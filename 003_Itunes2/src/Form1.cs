@@ -10,7 +10,6 @@ using System.Threading;
 using System.IO;
 using WiFiTunes;
 using Rendezvous;
-using OpenNETCF.Threading;
 
 namespace Itunes2
 {
@@ -95,7 +94,7 @@ namespace Itunes2
 			controlPanel.Location = new Point( 0, trackPanel.Height );
 			Controls.Add(controlPanel);
 			
-			playlistComboBox.Location = new Point(0, controlPanel.Location.Y+trackPanel.Height);
+			playlistComboBox.Location = new Point(0, controlPanel.Location.Y+controlPanel.Height);
 			
 			songListView.Columns.Add(new ColHeader("Name", 110, HorizontalAlignment.Left, false));
 			songListView.Columns.Add(new ColHeader("Artist", 90, HorizontalAlignment.Left, false));

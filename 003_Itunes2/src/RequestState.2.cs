@@ -8,26 +8,12 @@ namespace Itunes2
 	/// <summary>
 	/// Summary description for RequestState.
 	/// </summary>
-	public class RequestState
+	public partial class RequestState
 	{
 		// This class stores the State of the request.
 		private const int BufferSize = 1024;
-		public byte[] RequestData;
 		public byte[] BufferRead;
-		public int RequestIndex = 0;
 		public Socket sock;
-		public WebRequest req;
-		public long  ContentLength;
-		public bool started;
-		public bool abortRequest;
-		public bool error;
-		public Itunes45Track track;
-		public FileStream filestream;
-
-		// fires once a track has began playing
-		public event ReadyToPlay ReadyToPlay;
-
-		public event FinishedDownloading FinishedDownloading;
 
 		/// <summary>
 		/// Default constructor
@@ -49,12 +35,6 @@ namespace Itunes2
 			started = true;
 			if(ReadyToPlay != null)
 				ReadyToPlay(this);
-		}
-
-		public void Finished()
-		{
-			if(FinishedDownloading != null)
-				FinishedDownloading(this);
 		}
 	}
 }

@@ -5,15 +5,11 @@ using System.Net.Sockets;
 
 namespace Itunes2
 {
-	public class RequestState
+	public partial class RequestState
 	{
-		public RequestState()
-		{
-			abortRequest = false;
-		}
 		public bool abortRequest;
 		public FileStream filestream;
-		public WiFiTunes.Itunes45Track track;
+		public WiFiTunes.Track track;
 		public System.Net.WebRequest req;
 		// Received data
 		public byte[] RequestData;
@@ -23,11 +19,6 @@ namespace Itunes2
 		public event FinishedDownloading FinishedDownloading;
 		public bool started = false;
 		public bool error = false;
-		public void StartPlaying() {
-			if(ReadyToPlay!=null) {
-				ReadyToPlay(this);
-			}
-		}
 		public void Finished() {
 			if(FinishedDownloading!=null) {
 				FinishedDownloading(this);

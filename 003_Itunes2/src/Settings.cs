@@ -1,6 +1,6 @@
 using System.IO;
 using System.Reflection;
-using OpenNETCF.Win32;
+using Microsoft.Win32;
 
 namespace Itunes2 {
 	/// <summary>
