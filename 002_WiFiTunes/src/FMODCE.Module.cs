@@ -42,8 +42,8 @@ namespace WiFiTunes
             // Pin the buffer
             GCHandle fileHandle = GCHandle.Alloc(fileBytes, GCHandleType.Pinned);
 
-            // We skip the size prefix in the array because fmod uses a c-style ANSI string
-            IntPtr fileName = (IntPtr)((int)fileHandle.AddrOfPinnedObject() + 4);
+            // fmod takes a c-style ANSI string; on .NET Framework and Mono the pinned address is the first byte
+            IntPtr fileName = fileHandle.AddrOfPinnedObject();
 
             // Make the call
             _ptr = FMUSIC_LoadSongEx(fileName, offset, length, mode, IntPtr.Zero, 0);
