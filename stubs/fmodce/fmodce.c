@@ -70,10 +70,6 @@ static int decode(FSOUND_STREAM *s, unsigned char *buf, size_t size, size_t *don
         mpg123_feed(s->mh, s->mem + s->fed, n);
         s->fed += n;
     }
-    if (r == MPG123_NEW_FORMAT) {
-        int enc;
-        mpg123_getformat(s->mh, &s->rate, &s->channels, &enc);
-    }
     return r;
 }
 
@@ -93,12 +89,13 @@ static int probe(FSOUND_STREAM *s)
 {
     unsigned char buf[8192];
     size_t done;
-    int r;
+    int r, enc;
     long limit = s->len < PROBE_BYTES ? s->len : PROBE_BYTES;
     do
         r = decode(s, buf, sizeof buf, &done, limit);
     while ((r == MPG123_OK || r == MPG123_NEW_FORMAT) && mpg123_tellframe(s->mh) < PROBE_FRAMES);
-    return mpg123_tellframe(s->mh) >= PROBE_FRAMES && s->rate > 0;
+    return mpg123_tellframe(s->mh) >= PROBE_FRAMES
+        && mpg123_getformat(s->mh, &s->rate, &s->channels, &enc) == MPG123_OK;
 }
 
 FSOUND_STREAM *FSOUND_Stream_Open(const char *name_or_data, unsigned int mode, int offset, int length)
