@@ -5,7 +5,8 @@ using System.Collections;
 using System.IO;
 using System.Net;
 using System.Text;
-using System.Threading;
+using Mono.Unix;
+using Mono.Unix.Native;
 
 namespace Stubs
 {
@@ -232,10 +233,9 @@ namespace Stubs
         {
             ItunesServer server = new ItunesServer(args[0], int.Parse(args[1]), args.Length > 2 ? int.Parse(args[2]) : 5);
             server.Start();
-            Console.CancelKeyPress += delegate { server.Stop(); };
-            AppDomain.CurrentDomain.ProcessExit += delegate { server.Stop(); };
             Console.WriteLine("Sharing " + server.Name + " on 127.0.0.1:" + args[1]);
-            Thread.Sleep(Timeout.Infinite);
+            UnixSignal.WaitAny(new UnixSignal[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) });
+            server.Stop();
         }
     }
 }
