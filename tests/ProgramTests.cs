@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Itunes2;
+using Stubs;
 using Xunit;
 
 namespace Tests
@@ -45,11 +46,56 @@ namespace Tests
             dialogs.Start();
         }
 
+        protected ItunesServer server;
+        protected static string sample = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/ItunesServer/library"));
+
         public void Dispose()
         {
             if (form.Visible)
+            {
+                ((Controller)Field(form, "controller")).Pause();
                 form.Close();
+            }
             dialogs.Dispose();
+            if (server != null)
+                server.Stop();
+            Settings.Download = false;
+            Settings.CacheLibraries = true;
+        }
+
+        /// <summary>
+        /// Shares the sample library, waits for it in the Libraries menu and opens it.
+        /// </summary>
+        protected void OpenLibrary(int maxUsers = 5)
+        {
+            System.Net.Sockets.TcpListener free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            server = new ItunesServer(sample, ((System.Net.IPEndPoint)free.LocalEndpoint).Port, maxUsers);
+            free.Stop();
+            server.Start();
+            Assert.True(Until(() => Menu("Libraries").MenuItems.Count == 1));
+            Menu("Libraries").MenuItems[0].PerformClick();
+        }
+
+        protected void ChoosePlaylist(string name)
+        {
+            ComboBox playlists = Find<ComboBox>();
+            playlists.SelectedIndex = playlists.Items.Cast<object>().Select(o => o.ToString()).ToList().IndexOf(name);
+        }
+
+        protected string[] Column(int column)
+        {
+            return Find<ListView>().Items.Cast<ListViewItem>().Select(i => i.SubItems[column].Text).ToArray();
+        }
+
+        protected string Title
+        {
+            get { return (string)Field(Find<TrackPanel>(), "topText"); }
+        }
+
+        protected bool Shows(string picture)
+        {
+            return Find<ControlPanel>().playButton.Image == ((System.Collections.Hashtable)Field(Find<ControlPanel>(), "imageTable"))[picture];
         }
 
         protected static bool Until(Func<bool> condition, int ms = 15000)
@@ -155,6 +201,154 @@ namespace Tests
         {
             Menu("Tools", "About").PerformClick();
             Assert.Equal(new[] { "WiFiTunes\r\nv0.5.1\r\nLanrolia Software" }, messages);
+        }
+    
+        [Fact]
+        public void OpenLibraryFillsPlaylistsAndShowsTheFirst()
+        {
+            OpenLibrary();
+            Assert.Equal("Library ready", Title);
+            ComboBox playlists = Find<ComboBox>();
+            Assert.Equal(new[] { "Favourites", "Sample Library", "Short" }, playlists.Items.Cast<object>().Select(o => o.ToString()).OrderBy(n => n));
+            Assert.Equal(0, playlists.SelectedIndex);
+            Assert.NotEmpty(Column(0));
+        }
+
+        [Fact]
+        public void LibraryThatRefusesTheLoginShowsTooManyConnections()
+        {
+            OpenLibrary(0);
+            Assert.StartsWith("Itunes is not accepting any more connections.", messages.Single());
+            Assert.Equal("Error connecting", Title);
+        }
+
+        [Fact]
+        public void PlaylistShowsItsSongsLeavingOutM4a()
+        {
+            OpenLibrary();
+            ChoosePlaylist("Favourites");
+            Assert.Equal(new[] { "A Clear Tone", "Oscillators", "0:03", "Test Signals", "Electronic", "80" },
+                Enumerable.Range(0, 6).Select(c => Column(c)[0]));
+            Assert.Equal(new[] { "A Clear Tone", "Buzzing Square" }, Column(0));
+        }
+
+        [Fact]
+        public void ColumnClickSortsAscendingThenDescending()
+        {
+            OpenLibrary();
+            ChoosePlaylist("Sample Library");
+            MethodInfo click = typeof(ListView).GetMethod("OnColumnClick", BindingFlags.NonPublic | BindingFlags.Instance);
+            click.Invoke(Find<ListView>(), new object[] { new ColumnClickEventArgs(1) });
+            Assert.Equal(new[] { "Bleep Band", "Noise Makers", "Oscillators", "Oscillators" }, Column(1));
+            click.Invoke(Find<ListView>(), new object[] { new ColumnClickEventArgs(1) });
+            Assert.Equal(new[] { "Oscillators", "Oscillators", "Noise Makers", "Bleep Band" }, Column(1));
+        }
+
+        [Fact]
+        public void PlayPlaysTheFirstSongAndGoesOnToTheNextAtItsEnd()
+        {
+            OpenLibrary();
+            ChoosePlaylist("Short");
+            ControlPanel panel = Find<ControlPanel>();
+            Click(panel.playButton);
+            Assert.Equal("A Clear Tone", Title);
+            Assert.Equal("Oscillators", Field(Find<TrackPanel>(), "bottomText"));
+            Assert.True(Shows("pause"));
+            Assert.True(Until(() => Find<TrackPanel>().bar.SongProgress >= 2000));
+            Assert.Equal(3000, Field(Find<TrackPanel>().bar, "songLength"));
+            Assert.Equal(new FileInfo(Path.Combine(sample, "sine-440.mp3")).Length, Field(Find<TrackPanel>().bar, "downloadProgress"));
+            Assert.False(panel.rewindButton.Enabled);
+            Assert.True(panel.fastforwardButton.Enabled);
+            Assert.True(Until(() => Title == "Pink Rain"));
+            Assert.True(Until(() => Shows("play")));
+        }
+
+        [Fact]
+        public void PauseStopsAndResetsProgress()
+        {
+            OpenLibrary();
+            Click(Find<ControlPanel>().playButton);
+            Assert.True(Until(() => Find<TrackPanel>().bar.SongProgress >= 1000));
+            Click(Find<ControlPanel>().playButton);
+            Assert.True(Shows("play"));
+            Assert.Equal(0, Find<TrackPanel>().bar.SongProgress);
+            Assert.True(((RequestState)Field(form, "rs")).abortRequest);
+            Thread.Sleep(1500);
+            Application.DoEvents();
+            Assert.Equal(0, Find<TrackPanel>().bar.SongProgress);
+        }
+
+        [Fact]
+        public void NextAndPreviousAndTheSameSongAgainAfterFiveSeconds()
+        {
+            OpenLibrary();
+            ChoosePlaylist("Sample Library");
+            string[] names = Column(0);
+            ControlPanel panel = Find<ControlPanel>();
+            Click(panel.playButton);
+            Click(panel.fastforwardButton);
+            Assert.Equal(names[1], Title);
+            Assert.True(panel.rewindButton.Enabled);
+            Click(panel.rewindButton);
+            Assert.Equal(names[0], Title);
+            Click(panel.fastforwardButton);
+            Find<TrackPanel>().bar.SongProgress = 6000;
+            Click(panel.rewindButton);
+            Assert.Equal(names[1], Title);
+            Assert.Equal(1, Find<ListView>().SelectedIndices[0]);
+        }
+
+        [Fact]
+        public void SaveWhenDownloadingSavesThePlayedSong()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+            Settings.DownloadPath = dir;
+            Menu("Tools", "Save when downloading").PerformClick();
+            Assert.True(Settings.Download);
+            OpenLibrary();
+            ChoosePlaylist("Short");
+            Click(Find<ControlPanel>().playButton);
+            string saved = Path.Combine(dir, "Oscillators - A Clear Tone.mp3");
+            Assert.True(Until(() => File.Exists(saved) && new FileInfo(saved).Length == new FileInfo(Path.Combine(sample, "sine-440.mp3")).Length));
+            Settings.DownloadPath = dir + "/missing";
+            Click(Find<ControlPanel>().fastforwardButton);
+            Assert.StartsWith("Could not save file " + dir + "/missing\\Noise Makers - Pink Rain.mp3", messages.Single());
+        }
+
+        [Fact]
+        public void CachedLibraryIsSavedAndClearedAndCanBeTurnedOff()
+        {
+            string cache = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sample Library.cache");
+            OpenLibrary();
+            Assert.True(File.Exists(cache));
+            Menu("Libraries").MenuItems[0].PerformClick();
+            Assert.Equal("Library ready", Title);
+            Menu("Tools", "Clear library cache").PerformClick();
+            Assert.False(File.Exists(cache));
+            Assert.StartsWith("All library cache files have been deleted.", messages.Single());
+            Menu("Tools", "Cache libraries").PerformClick();
+            Assert.False(Settings.CacheLibraries);
+            Menu("Libraries").MenuItems[0].PerformClick();
+            Assert.False(File.Exists(cache));
+        }
+
+        [Fact]
+        public void ExitLogsOutOfTheOpenLibrary()
+        {
+            OpenLibrary(1);
+            Menu("Tools", "Exit").PerformClick();
+            Assert.False(form.Visible);
+            new WiFiTunes.Itunes45Connection("127.0.0.1", int.Parse(File.ReadAllText(Path.Combine(rendezvous, "_daap._tcp", server.Name)).Trim().Split(':')[1]), "x", "", false).connect();
+        }
+
+        [Fact]
+        public void SettingsDefaults()
+        {
+            Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@"Software\WiFiTunes", false);
+            Assert.False(Settings.Download);
+            Assert.True(Settings.CacheLibraries);
+            Assert.Equal(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'), Settings.DownloadPath);
         }
     }
 }

@@ -29,6 +29,29 @@ namespace Itunes2 {
 		protected override void OnPaintBackground(PaintEventArgs e) {
 		}
 
+		/// <summary>
+		/// Draws the downloaded part in Color2 and the part played in black, each as a share of
+		/// its whole, inside a black border; drawn to buffer first so the bar does not flicker.
+		/// </summary>
+		protected override void OnPaint(PaintEventArgs e) {
+			if(buffer == null)
+				buffer = new Bitmap(Width, Height);
+			Graphics g = Graphics.FromImage(buffer);
+			g.Clear(TrackPanel.Color3);
+			if(max > 0) {
+				int downloaded = (int)(rect.Width * System.Math.Min(downloadProgress, max) / max);
+				g.FillRectangle(brush, rect.X, rect.Y, downloaded, rect.Height);
+				g.DrawLine(darkPen, rect.X + downloaded, rect.Y, rect.X + downloaded, rect.Bottom);
+			}
+			if(songLength > 0) {
+				int played = rect.Width * System.Math.Min(progress, songLength) / songLength;
+				g.FillRectangle(blackBrush, rect.X, rect.Y + 2, played, rect.Height - 4);
+			}
+			g.DrawRectangle(pen, rect);
+			g.Dispose();
+			e.Graphics.DrawImage(buffer, 0, 0);
+		}
+
 		public long DownloadProgress {
 			set { 
 				downloadProgress = value;
