@@ -24,6 +24,12 @@ namespace Tests
         private List<Form> seen = new List<Form>();
         private System.Windows.Forms.Timer dialogs = new System.Windows.Forms.Timer();
 
+        static ProgramTests()
+        {
+            // The settings go to a registry of the tests' own, not the machine's.
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "registry-" + Guid.NewGuid()));
+        }
+
         public ProgramTests()
         {
             Environment.SetEnvironmentVariable("RENDEZVOUS_DIR", rendezvous);

@@ -73,7 +73,7 @@ namespace Itunes2
 			// defaultButton
 			// 
 			this.defaultButton.Location = new System.Drawing.Point(70, 136);
-			this.defaultButton.Size = new System.Drawing.Size(91, 20);
+			this.defaultButton.Size = new System.Drawing.Size(91, 22);
 			this.defaultButton.Text = "Use Default";
 			this.defaultButton.Click += new System.EventHandler(this.defaultButton_Click);
 			// 

@@ -45,10 +45,24 @@ static unsigned short *utf16(const char *s)
     return out;
 }
 
+typedef struct { window_call hwnd; int msg; CBrowserEntry *entry; } message;
+
+static void *deliver(void *arg)
+{
+    message *m = arg;
+    m->hwnd(m->msg, m->entry, NULL);
+    return NULL;
+}
+
+/* Each message is delivered on a thread of its own that ends once the window has handled it,
+   so the browsing thread never becomes one of the runtime's threads, which Mono waits for at exit. */
 static void post(browser *b, int msg, const char *name, const char *address)
 {
     CBrowserEntry e = { 0, utf16(name), utf16(address) };
-    b->hwnd(msg, &e, NULL);
+    message m = { b->hwnd, msg, &e };
+    pthread_t thread;
+    pthread_create(&thread, NULL, deliver, &m);
+    pthread_join(thread, NULL);
     free(e.name);
     free(e.address);
 }
