@@ -11,7 +11,7 @@ namespace Tests
     {
         static string Data(string name)
         {
-            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", name);
+            return Path.Combine(Path.GetDirectoryName(typeof(AudioTests).Assembly.Location), "data", name);
         }
 
         [Fact]

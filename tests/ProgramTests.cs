@@ -53,7 +53,8 @@ namespace Tests
         }
 
         protected ItunesServer server;
-        protected static string sample = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/ItunesServer/library"));
+        protected static string bin = Path.GetDirectoryName(typeof(ProgramTests).Assembly.Location);
+        protected static string sample = Path.GetFullPath(Path.Combine(bin, "../../../../stubs/ItunesServer/library"));
 
         public void Dispose()
         {
@@ -97,6 +98,11 @@ namespace Tests
         protected string Title
         {
             get { return (string)Field(Find<TrackPanel>(), "topText"); }
+        }
+
+        protected void Playing()
+        {
+            Assert.True(Until(() => Find<TrackPanel>().bar.SongProgress > 0));
         }
 
         protected bool Shows(string picture)
@@ -291,16 +297,22 @@ namespace Tests
             ChoosePlaylist("Sample Library");
             string[] names = Column(0);
             ControlPanel panel = Find<ControlPanel>();
+            // Each click waits, as a user does, until the song before it plays.
             Click(panel.playButton);
+            Playing();
             Click(panel.fastforwardButton);
             Assert.Equal(names[1], Title);
             Assert.True(panel.rewindButton.Enabled);
+            Playing();
             Click(panel.rewindButton);
             Assert.Equal(names[0], Title);
+            Playing();
             Click(panel.fastforwardButton);
+            Playing();
             Find<TrackPanel>().bar.SongProgress = 6000;
             Click(panel.rewindButton);
             Assert.Equal(names[1], Title);
+            Playing();
             Assert.Equal(1, Find<ListView>().SelectedIndices[0]);
         }
 
@@ -315,6 +327,7 @@ namespace Tests
             OpenLibrary();
             ChoosePlaylist("Short");
             Click(Find<ControlPanel>().playButton);
+            Playing();
             string saved = Path.Combine(dir, "Oscillators - A Clear Tone.mp3");
             Assert.True(Until(() => File.Exists(saved) && new FileInfo(saved).Length == new FileInfo(Path.Combine(sample, "sine-440.mp3")).Length));
             Settings.DownloadPath = dir + "/missing";
@@ -325,7 +338,7 @@ namespace Tests
         [Fact]
         public void CachedLibraryIsSavedAndClearedAndCanBeTurnedOff()
         {
-            string cache = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sample Library.cache");
+            string cache = Path.Combine(bin, "Sample Library.cache");
             OpenLibrary();
             Assert.True(File.Exists(cache));
             Menu("Libraries").MenuItems[0].PerformClick();
@@ -354,7 +367,7 @@ namespace Tests
             Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@"Software\WiFiTunes", false);
             Assert.False(Settings.Download);
             Assert.True(Settings.CacheLibraries);
-            Assert.Equal(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'), Settings.DownloadPath);
+            Assert.Equal(bin, Settings.DownloadPath);
         }
     }
 }

@@ -121,10 +121,15 @@ namespace WiFiTunes
         }
 
         /// <summary>
-        /// Logs out, which frees the session on the library.
+        /// Logs out, which frees the session on the library; with no session, as after a refused
+        /// login, there is nothing to log out of.
         /// </summary>
         public void disconnect()
         {
+            if(sessionId == 0)
+            {
+                return;
+            }
             Request("/logout").GetResponse().Close();
             sessionId = 0;
         }
