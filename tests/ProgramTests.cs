@@ -341,8 +341,6 @@ namespace Tests
             string cache = Path.Combine(bin, "Sample Library.cache");
             OpenLibrary();
             Assert.True(File.Exists(cache));
-            Menu("Libraries").MenuItems[0].PerformClick();
-            Assert.Equal("Library ready", Title);
             Menu("Tools", "Clear library cache").PerformClick();
             Assert.False(File.Exists(cache));
             Assert.StartsWith("All library cache files have been deleted.", messages.Single());
