@@ -73,15 +73,16 @@ namespace Tests
         /// <summary>
         /// Shares the sample library, waits for it in the Libraries menu and opens it.
         /// </summary>
-        protected void OpenLibrary(int maxUsers = 5)
+        protected void OpenLibrary(int maxUsers = 5, string folder = null)
         {
             System.Net.Sockets.TcpListener free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
             free.Start();
-            server = new ItunesServer(sample, ((System.Net.IPEndPoint)free.LocalEndpoint).Port, maxUsers);
+            server = new ItunesServer(folder ?? sample, ((System.Net.IPEndPoint)free.LocalEndpoint).Port, maxUsers);
             free.Stop();
+            int count = Menu("Libraries").MenuItems.Count;
             server.Start();
-            Assert.True(Until(() => Menu("Libraries").MenuItems.Count == 1));
-            Menu("Libraries").MenuItems[0].PerformClick();
+            Assert.True(Until(() => Menu("Libraries").MenuItems.Count == count + 1));
+            Menu("Libraries").MenuItems[count].PerformClick();
         }
 
         protected void ChoosePlaylist(string name)
@@ -224,6 +225,15 @@ namespace Tests
             Assert.Equal(new[] { "Favourites", "Sample Library", "Short" }, playlists.Items.Cast<object>().Select(o => o.ToString()).OrderBy(n => n));
             Assert.Equal(0, playlists.SelectedIndex);
             Assert.NotEmpty(Column(0));
+            // A second library replaces the first one's songs.
+            string other = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(other);
+            File.Copy(Path.Combine(sample, "sine-440.mp3"), Path.Combine(other, "sine-440.mp3"));
+            File.WriteAllText(Path.Combine(other, "index.txt"), "Other Library\nsine-440.mp3\tLone Tone\tSomeone\tAlbum\tGenre\t3000\t50\t\n");
+            ItunesServer first = server;
+            OpenLibrary(5, other);
+            first.Stop();
+            Assert.Equal(new[] { "Lone Tone" }, Column(0));
         }
 
         [Fact]

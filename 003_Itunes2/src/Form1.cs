@@ -358,6 +358,7 @@ namespace Itunes2
 			}
 			ignoreplaylistcombo = true;
 			playlistComboBox.Items.Clear();
+			lastplaylistindex = -1;
 			Hashtable playlists = conn.Playlists;
 			IDictionaryEnumerator enume = playlists.GetEnumerator();
 			while(enume.MoveNext()) {
@@ -421,6 +422,7 @@ namespace Itunes2
 			} catch  {
 				trackPanel.SetTitle("Not enough memory for this track");
 				trackPanel.SetArtist("");
+				resp.Close();
 				state.req.Abort();
 				fmod_StreamEnded();
 				if(state.filestream!=null) {
@@ -466,6 +468,11 @@ namespace Itunes2
 					state.filestream.Close();
 				}
 			} catch {
+				str.Close();
+				resp.Close();
+				if(state.filestream!=null) {
+					state.filestream.Close();
+				}
 			}
 		}
 		private void PlaySelectedSong() {
@@ -478,6 +485,8 @@ namespace Itunes2
 					rs.req.Abort();
 				} catch (Exception) {
 				}
+				if(rs.pin.IsAllocated)
+					rs.pin.Free();
 				rs.RequestData=null;
 				GC.Collect();
 			}
@@ -529,6 +538,8 @@ namespace Itunes2
 		private  void rs_ReadyToPlay(RequestState rs) {
 			unsafe {
 				fixed (byte* p=&rs.RequestData[0]) {
+					// The stream reads the data while it plays and downloads, so it stays pinned until the next song.
+					rs.pin = GCHandle.Alloc(rs.RequestData, GCHandleType.Pinned);
 					soundstream.Open(new System.IntPtr(p), 32768, 0, (int)rs.ContentLength);
 					
 					fmod.SetCallback(soundstream);
@@ -757,6 +768,8 @@ namespace Itunes2
 			
 			LibraryForm lf = new LibraryForm();
 			lf.ShowDialog();
+			if(lf.IP=="")
+				return;
 			RendezvousService entry = new RendezvousService();
 			entry.address = lf.IP;
 			entry.port = 3689;

@@ -19,12 +19,12 @@ namespace Itunes2 {
 		public override bool Equals(object obj) { 
 			// Two items count as equal when both the service name and its address match, even if
 			// they are distinct menu item objects.
-			PeerMenuItem otherPeerMenuItem = (PeerMenuItem) obj;
-			return (otherPeerMenuItem.serv.name == serv.name && otherPeerMenuItem.serv.address == serv.address);
+			PeerMenuItem otherPeerMenuItem = obj as PeerMenuItem;
+			return (otherPeerMenuItem != null && otherPeerMenuItem.serv.name == serv.name && otherPeerMenuItem.serv.address == serv.address);
 		}
 
 		public override int GetHashCode() { 
-			return base.GetHashCode ();
+			return (serv.name + serv.address).GetHashCode ();
 		}
 	}
 }

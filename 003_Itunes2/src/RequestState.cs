@@ -13,6 +13,7 @@ namespace Itunes2
 		public System.Net.WebRequest req;
 		// Received data
 		public byte[] RequestData;
+		public System.Runtime.InteropServices.GCHandle pin;
 		public int RequestIndex;
 		public long ContentLength;
 		public event ReadyToPlay ReadyToPlay;

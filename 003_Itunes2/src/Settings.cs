@@ -38,12 +38,13 @@ namespace Itunes2 {
 				// Stored as an int. Only 1 reads as true, and a missing value defaults to 0, so
 				// downloading is off.
 				int download = (int)reg.GetValue("Download", 0);
-				// don't need to close, since nothing has been set
+				reg.Close();
 				return (download == 1);
 			}
 			set { 
 				RegistryKey reg = Registry.LocalMachine.CreateSubKey(@"Software\" + appname);
 				reg.SetValue("Download", (value ? 1 : 0));
+				reg.Close();
 			}
 		}
 
@@ -52,12 +53,13 @@ namespace Itunes2 {
 				RegistryKey reg = Registry.LocalMachine.CreateSubKey(@"Software\" + appname);
 				// A missing value defaults to 1, so caching is on until it is turned off.
 				int cache = (int)reg.GetValue("CacheLibraries", 1);
-				// don't need to close, since nothing has been set
+				reg.Close();
 				return (cache == 1);
 			}
 			set { 
 				RegistryKey reg = Registry.LocalMachine.CreateSubKey(@"Software\" + appname);
 				reg.SetValue("CacheLibraries", (value ? 1 : 0));
+				reg.Close();
 			}
 		}
 	}

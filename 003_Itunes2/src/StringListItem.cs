@@ -14,7 +14,7 @@ namespace Itunes2 {
 		// Evaluiate if two menu items are equal
 		public override bool Equals(object obj) { 
 			// Equal when the stored text matches, whatever the object identity.
-			return (this.text == ((StringListItem)obj).text);
+			return (obj is StringListItem && this.text == ((StringListItem)obj).text);
 		}
 	}
 }

@@ -59,8 +59,8 @@ namespace Itunes2 {
 		}
 
 		public void SetSongProgress(int x) {
-			// Progress goes back to zero, then the labels refresh on the panel's thread.
-			bar.SongProgress = 0;
+			// Progress is set to x, then the labels refresh on the panel's thread.
+			bar.SongProgress = x;
 			if(CustomInvokeRequired()) 
 				this.Invoke(new EventHandler(updateLabels));
 			else
