@@ -71,7 +71,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Shares the sample library, waits for it in the Libraries menu and opens it.
+        /// Shares the sample library (or the folder given), waits for it in the Libraries menu and opens it.
         /// </summary>
         protected void OpenLibrary(int maxUsers = 5, string folder = null)
         {
