@@ -15,7 +15,7 @@ namespace Itunes2
 		public ImageButton rewindButton;
 		public ImageButton playButton;
 		public ImageButton fastforwardButton;
-		Rectangle scrRect = new Rectangle(0, 0, 320, 40);
+		Rectangle srcRect = new Rectangle(0, 0, 320, 40);
 		Rectangle destRect = new Rectangle(Point.Empty, new Size(ControllerApp.width, ControllerApp.height));
 		public ControlPanel(Controller controller)
 		{
@@ -66,7 +66,7 @@ namespace Itunes2
 		protected override void OnPaintBackground(PaintEventArgs e)
 		{
 			// Scales the 320x40 area at the top left of "back" to the panel's full size.
-			e.Graphics.DrawImage((Bitmap)imageTable["back"], destRect, scrRect, GraphicsUnit.Pixel);
+			e.Graphics.DrawImage((Bitmap)imageTable["back"], destRect, srcRect, GraphicsUnit.Pixel);
 		}
 		private void controller_OnPlay(object sender, CancelEventArgs e)
 		{

@@ -20,7 +20,7 @@ namespace Itunes2
 		private const int LVM_SETEXTENDEDLISTVIEWSTYLE = 0x1036;
 		
 		
-		private MenuItem menuItem1;
+		private MenuItem toolsMenuItem;
 		private MenuItem exitMenuItem;
 		private MainMenu mainMenu1;
 		private TrackPanel trackPanel;
@@ -43,13 +43,13 @@ namespace Itunes2
 		Object locker = new Object();
 		private WiFiTunes.FSOUND_Stream soundstream;
 		bool browsing = true;
-		private WiFiTunes.Track[] _t;
+		private WiFiTunes.Track[] activeTracklist;
 		private Hashtable alltracks = new Hashtable();
 		private bool playing = false;
 		bool finished = true;
 		public bool FUCKINGDIE = false;
-		private MenuItem menuItem2;
-		private MenuItem menuItem3;
+		private MenuItem aboutMenuItem;
+		private MenuItem separatorMenuItem;
 		private Controller controller;
 		private MenuItem largeMenuItem;
 		private MenuItem mediumMenuItem;
@@ -159,9 +159,9 @@ namespace Itunes2
 		private void InitializeComponent()
 		{
 			mainMenu1 = new MainMenu();
-			menuItem1 = new MenuItem();
-			menuItem2 = new MenuItem();
-			menuItem3 = new MenuItem();
+			toolsMenuItem = new MenuItem();
+			aboutMenuItem = new MenuItem();
+			separatorMenuItem = new MenuItem();
 			saveWhenDownloadingMenuItem = new MenuItem();
 			chooseSaveDirMenuItem = new MenuItem();
 			cacheLibrariesMenuItem = new MenuItem();
@@ -178,30 +178,30 @@ namespace Itunes2
 			// 
 			// mainMenu1
 			// 
-			this.mainMenu1.MenuItems.Add(this.menuItem1);
+			this.mainMenu1.MenuItems.Add(this.toolsMenuItem);
 			this.mainMenu1.MenuItems.Add(this.peersMenuItem);
 			// 
-			// menuItem1
+			// toolsMenuItem
 			// 
-			this.menuItem1.MenuItems.Add(this.menuItem2);
-			this.menuItem1.MenuItems.Add(this.menuItem3);
-			this.menuItem1.MenuItems.Add(this.saveWhenDownloadingMenuItem);
-			this.menuItem1.MenuItems.Add(this.chooseSaveDirMenuItem);
-			this.menuItem1.MenuItems.Add(this.cacheLibrariesMenuItem);
-			this.menuItem1.MenuItems.Add(this.clearCacheMenuItem);
-			this.menuItem1.MenuItems.Add(this.sizeMenuItem);
-			this.menuItem1.MenuItems.Add(this.addMenuItem);
-			this.menuItem1.MenuItems.Add(this.exitMenuItem);
-			this.menuItem1.Text = "Tools";
+			this.toolsMenuItem.MenuItems.Add(this.aboutMenuItem);
+			this.toolsMenuItem.MenuItems.Add(this.separatorMenuItem);
+			this.toolsMenuItem.MenuItems.Add(this.saveWhenDownloadingMenuItem);
+			this.toolsMenuItem.MenuItems.Add(this.chooseSaveDirMenuItem);
+			this.toolsMenuItem.MenuItems.Add(this.cacheLibrariesMenuItem);
+			this.toolsMenuItem.MenuItems.Add(this.clearCacheMenuItem);
+			this.toolsMenuItem.MenuItems.Add(this.sizeMenuItem);
+			this.toolsMenuItem.MenuItems.Add(this.addMenuItem);
+			this.toolsMenuItem.MenuItems.Add(this.exitMenuItem);
+			this.toolsMenuItem.Text = "Tools";
 			// 
-			// menuItem2
+			// aboutMenuItem
 			// 
-			this.menuItem2.Text = "About";
-			this.menuItem2.Click+=new EventHandler(menuItem2_Click);
+			this.aboutMenuItem.Text = "About";
+			this.aboutMenuItem.Click+=new EventHandler(aboutMenuItem_Click);
 			// 
-			// menuItem3
+			// separatorMenuItem
 			// 
-			this.menuItem3.Text = "-";
+			this.separatorMenuItem.Text = "-";
 			// 
 			this.saveWhenDownloadingMenuItem.Text = "Save when downloading";
 			this.saveWhenDownloadingMenuItem.Click+=new EventHandler(saveWhenDownloadingMenuItem_Click);
@@ -406,7 +406,7 @@ namespace Itunes2
 			
 		}
 
-		private void OnRecievedContentWeb(IAsyncResult ar) {
+		private void OnReceivedContentWeb(IAsyncResult ar) {
 			RequestState state = (RequestState)ar.AsyncState;
 			
 			WebResponse resp = null;
@@ -523,7 +523,7 @@ namespace Itunes2
 					}
 				}
 
-				req.BeginGetResponse(new AsyncCallback(OnRecievedContentWeb), (object)rs);
+				req.BeginGetResponse(new AsyncCallback(OnReceivedContentWeb), (object)rs);
 			}
 		}
 		
@@ -578,8 +578,8 @@ namespace Itunes2
 				if(t!=null)
 					list.Add(t);
 			}
-			_t = (Track[])list.ToArray(typeof(Track));
-			FillActiveList(_t);
+			activeTracklist = (Track[])list.ToArray(typeof(Track));
+			FillActiveList(activeTracklist);
 			lastplaylistindex = playlistComboBox.SelectedIndex;
 		}
 		
@@ -711,7 +711,7 @@ namespace Itunes2
 			}
 		}
 
-		private void menuItem2_Click(object sender, System.EventArgs e) {
+		private void aboutMenuItem_Click(object sender, System.EventArgs e) {
 			MessageBox.Show("WiFiTunes\r\nv0.5.1\r\nLanrolia Software");
 		}
 		private void songListView_ColumnClick(object sender, ColumnClickEventArgs e)
