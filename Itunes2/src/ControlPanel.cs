@@ -95,7 +95,7 @@ namespace Itunes2
 		{
 			// The current picture decides the action: the play bitmap means play, anything else
 			// means pause.
-			if(playButton.Image.Equals((Bitmap)imageTable["play"]))
+			if(playButton.Image.Equals(imageTable["play"]))
 			{
 				controller.Play();
 			}

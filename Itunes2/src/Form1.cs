@@ -108,7 +108,7 @@ namespace Itunes2
 			rendezvousListener.RendezvousResolve+=new RendezvousResolve(rendezvousListener_RendezvousResolve);
 
 			
-			timer = new System.Threading.Timer(new TimerCallback(onTick), (null), -1, 1000);
+			timer = new System.Threading.Timer(new TimerCallback(onTick), null, Timeout.Infinite, 1000);
 			
 			controller.Pause();
 
@@ -390,9 +390,6 @@ namespace Itunes2
 				if(tracklist[i].Format=="m4a" || tracklist[i].Format=="m4p")
 					continue;
 				songListView.Items.Add( new SongListItem(tracklist[i]));
-				StringListItem g = new StringListItem(tracklist[i].Genre);
-				StringListItem al = new StringListItem(tracklist[i].AlbumName);
-				StringListItem ar = new StringListItem(tracklist[i].ArtistName);
 			}
 			EndListUpdates();
 			
@@ -499,7 +496,7 @@ namespace Itunes2
 				checkButtons(null, null);
 			}
 			
-			timer.Change(-1, 1000);
+			timer.Change(Timeout.Infinite, 1000);
 			
 			trackPanel.SetSongProgress(0);
 			
@@ -523,7 +520,7 @@ namespace Itunes2
 					}
 				}
 
-				req.BeginGetResponse(new AsyncCallback(OnReceivedContentWeb), (object)rs);
+				req.BeginGetResponse(new AsyncCallback(OnReceivedContentWeb), rs);
 			}
 		}
 		
@@ -642,7 +639,7 @@ namespace Itunes2
 					Console.WriteLine(a.Message);
 				}
 			}
-			timer.Change(-1, 1000);
+			timer.Change(Timeout.Infinite, 1000);
 			trackPanel.SetSongProgress(0);
 			trackPanel.bar.DownloadProgress=0;
 		}
@@ -726,7 +723,6 @@ namespace Itunes2
 
 		public void SortListView(ListView lv, bool ascending, int columnid)
 		{
-			ColHeader col = ((ColHeader)lv.Columns[columnid]);
 			int len = lv.Items.Count;
 			
 			lv.BeginUpdate();

@@ -14,7 +14,7 @@ namespace Itunes2 {
 			SubItems.Add(track.ArtistName);
 			// Length is in milliseconds: 215000 gives 215 s, shown as 3:35. Seconds are
 			// zero-padded to two digits.
-			int time_total = (int)track.Length / 1000;
+			int time_total = track.Length / 1000;
 			int time_min = time_total / 60;
 			int time_sec = time_total % 60;
 			SubItems.Add(time_min + ":" + String.Format("{0:00}",time_sec));
